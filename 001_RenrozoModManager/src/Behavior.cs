@@ -63,6 +63,43 @@ public static class PluginScanner
     internal static string Value(CustomAttributeValue<string> value, int index)
         => value.FixedArguments[index].Value?.ToString() ?? "";
 
+    /// <summary>
+    /// Reads the BepInEx attributes of every .dll from its metadata; files without .NET metadata
+    /// are skipped and unreadable ones reported.
+    /// </summary>
+    public static ScanResult Scan(IEnumerable<string> files)
+    {
+        var result = new ScanResult([], []);
+        foreach (var file in files.Where(f => Path.GetExtension(f).Equals(".dll", StringComparison.OrdinalIgnoreCase)))
+        {
+            try
+            {
+                using var pe = new PEReader(File.OpenRead(file));
+                if (!pe.HasMetadata) continue;
+                var reader = pe.GetMetadataReader();
+                foreach (var handle in reader.TypeDefinitions)
+                {
+                    var attributes = reader.GetTypeDefinition(handle).GetCustomAttributes().Select(reader.GetCustomAttribute)
+                        .Select(a => (Type: TypeName(reader, a.Constructor.Kind == HandleKind.MemberReference
+                                ? reader.GetMemberReference((MemberReferenceHandle)a.Constructor).Parent
+                                : reader.GetMethodDefinition((MethodDefinitionHandle)a.Constructor).GetDeclaringType()),
+                            Value: a.DecodeValue(new AttributeTypes()))).ToList();
+                    var values = (string type) => attributes.Where(a => a.Type == "BepInEx." + type).Select(a => a.Value).ToList();
+                    foreach (var plugin in values("BepInPlugin"))
+                        result.Plugins.Add(new(Value(plugin, 0), Value(plugin, 1), Value(plugin, 2), file,
+                            values("BepInDependency").Select(d => d.FixedArguments.Length > 1 && d.FixedArguments[1].Value is string minimum
+                                ? new Dependency(Value(d, 0), minimum, true)
+                                : new Dependency(Value(d, 0), null!, d.FixedArguments.Length < 2 || ((int)d.FixedArguments[1].Value! & 2) == 0)).ToList(),
+                            values("BepInIncompatibility").Select(i => Value(i, 0)).ToList(),
+                            values("BepInProcess").Select(p => Value(p, 0)).ToList()));
+                }
+            }
+            catch (Exception error) when (error is BadImageFormatException or IOException or UnauthorizedAccessException or InvalidOperationException)
+            { result.Diagnostics.Add(new(true, Path.GetFileName(file) + " could not be read as a plugin: " + error.Message)); }
+        }
+        return result;
+    }
+
     /// <summary>Applies game-specific safety rules to scanned plugin metadata.</summary>
     public static List<Diagnostic> Validate(ScanResult scan)
     {
