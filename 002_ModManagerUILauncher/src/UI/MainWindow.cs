@@ -33,7 +33,8 @@ internal sealed partial class MainWindow : Form
         Arrange(modsTab, mods, Row(DockStyle.Top,
             Action("Install mod...", InstallMod), Action("Uninstall", Uninstall),
             Action("Import installed mods", () => this.manager.ImportInstalledToCurrentList()),
-            Action("Refresh checks", () => this.manager.CleanupUninstalledPackages()), Action("Play Renrozo", Play)), checks);
+            Action("Refresh checks", () => this.manager.CleanupUninstalledPackages()), Action("Play Renrozo", Play),
+            Action("Settings...", Settings), Action("Readme", Readme)), checks);
         var profilesTab = new TabPage("Profiles");
         Arrange(profilesTab, profiles, Row(DockStyle.Top,
             Action("New profile...", () => Named("New profile", name => this.manager.CreateProfile(name))),
@@ -109,6 +110,27 @@ internal sealed partial class MainWindow : Form
 
     private void Uninstall()
         => manager.UninstallPackages(manager.GetCurrentList(), mods.SelectedItems.Cast<ListViewItem>().Select(i => (ModPackage)i.Tag).ToArray());
+
+    private void Settings()
+    {
+        var list = manager.GetCurrentList();
+        var mod = Selected<ModPackage>(mods);
+        var files = manager.FindModConfigs(list, mod);
+        if (files.Count == 0) { Tell(this, mod.Name + " has no settings file yet. Play Renrozo once with the mod ticked so that it writes one."); return; }
+        if ((files.Count == 1 ? files[0] : Choose(this, "Choose a settings file of " + mod.Name, files)) is not { } file) return;
+        using var window = new SettingsWindow(manager, list, mod, manager.OpenModConfig(list, mod, file));
+        window.ShowDialog(this);
+    }
+
+    private void Readme()
+    {
+        var mod = Selected<ModPackage>(mods);
+        if (manager.FindReadme(manager.GetCurrentList(), mod) is not { } readme) { Tell(this, mod.Name + " has no readme."); return; }
+        using var window = new Form { Text = mod.Name + ": " + Path.GetFileName(readme), Size = new(700, 520), StartPosition = FormStartPosition.CenterParent };
+        window.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill,
+            Text = File.ReadAllText(readme).Replace("\r\n", "\n").Replace("\n", Environment.NewLine) });
+        window.ShowDialog(this);
+    }
 
     /// <summary>
     /// Deploys the current list, after a review when the game folder differs from the last

@@ -12,10 +12,10 @@ internal sealed class ReviewWindow : Form
 {
     public ReviewWindow(DeploymentReview review)
     {
-        Text = "Game files differ from the last deployment"; Size = new(1000, 480); StartPosition = FormStartPosition.CenterParent;
+        Text = "Game files differ from the last deployment"; Size = new(880, 480); StartPosition = FormStartPosition.CenterParent;
         var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
         CancelButton = cancel;
-        var rows = List(("Path", 300), ("Game folder", 230), ("Manager list", 260), ("Reason", 190));
+        var rows = List(("Path", 260), ("Game folder", 200), ("Manager list", 220), ("Reason", 180));
         Fill(rows, review.Differences, d => [d.RelativePath, d.GameStatus, d.ManagerStatus, d.Reason]);
         Arrange(this, rows,
             new Label { Dock = DockStyle.Top, Height = 36, Text = "Game folder: " + review.GameDirectory + "\nChoose which files to keep." },
