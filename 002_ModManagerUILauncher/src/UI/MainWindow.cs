@@ -6,7 +6,8 @@ using static ModManager.UILauncher.UI.UIControl;
 namespace ModManager.UILauncher.UI;
 
 /// <summary>
-/// The game folder and its loader, the current modlist with its checks, and the saved profiles.
+/// The game folder and its loader, the current modlist with its checks, the saved profiles and
+/// the saves.
 /// Every action shows the core's message when it fails, then shows the state anew.
 /// </summary>
 internal sealed partial class MainWindow : Form
@@ -44,7 +45,7 @@ internal sealed partial class MainWindow : Form
             Action("New from installed mods...", () => Named("New profile from installed mods", name => this.manager.ImportCurrent(name))),
             Action("Save current list here", () => this.manager.SaveCurrentListToProfile(Selected<ModProfile>(profiles))),
             Action("Load into current list", () => this.manager.LoadCurrentListFromProfile(Selected<ModProfile>(profiles)))));
-        tabs.TabPages.AddRange([modsTab, profilesTab]);
+        tabs.TabPages.AddRange([modsTab, profilesTab, SavesTab()]);
         Arrange(this, tabs,
             Row(DockStyle.Top, game, Action("Change game folder...", ChangeGame)),
             Row(DockStyle.Top, loader, installLoader, progress));
@@ -80,6 +81,7 @@ internal sealed partial class MainWindow : Form
         filling = false;
         Fill(checks, manager.Diagnose(list), d => [d.ToString()]);
         Fill(profiles, manager.State.Profiles, p => [p.Name, p.Mods.Count.ToString()]);
+        ReloadSaves();
     }
 
     private void ChangeGame()
@@ -134,7 +136,7 @@ internal sealed partial class MainWindow : Form
 
     /// <summary>
     /// Deploys the current list, after a review when the game folder differs from the last
-    /// deployment, then starts the game.
+    /// deployment, then makes the list's save set live and starts the game.
     /// </summary>
     private void Play()
     {
@@ -149,6 +151,7 @@ internal sealed partial class MainWindow : Form
             if (choice != DialogResult.Yes) return;
             manager.Apply(list, review);
         }
+        ActivateSaveSet(list);
         Process.Start(new ProcessStartInfo(Path.Combine(manager.GameDirectory, "Renrozo.exe"))
             { UseShellExecute = false, WorkingDirectory = manager.GameDirectory })?.Dispose();
     }
