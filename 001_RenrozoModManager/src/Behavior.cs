@@ -83,8 +83,10 @@ public static class PluginScanner
                         .Select(a => (Type: TypeName(reader, a.Constructor.Kind == HandleKind.MemberReference
                                 ? reader.GetMemberReference((MemberReferenceHandle)a.Constructor).Parent
                                 : reader.GetMethodDefinition((MethodDefinitionHandle)a.Constructor).GetDeclaringType()),
-                            Value: a.DecodeValue(new AttributeTypes()))).ToList();
-                    var values = (string type) => attributes.Where(a => a.Type == "BepInEx." + type).Select(a => a.Value).ToList();
+                            Attribute: a)).ToList();
+                    // Only BepInEx attributes are decoded, so other attributes' arguments cannot fail the scan.
+                    var values = (string type) => attributes.Where(a => a.Type == "BepInEx." + type)
+                        .Select(a => a.Attribute.DecodeValue(new AttributeTypes())).ToList();
                     foreach (var plugin in values("BepInPlugin"))
                         result.Plugins.Add(new(Value(plugin, 0), Value(plugin, 1), Value(plugin, 2), file,
                             values("BepInDependency").Select(d => d.FixedArguments.Length > 1 && d.FixedArguments[1].Value is string minimum
