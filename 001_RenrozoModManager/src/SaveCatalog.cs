@@ -14,7 +14,6 @@ public sealed class SavedGameSet
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = "";
     public string SnapshotId { get; set; } = "";
-    public override string ToString() => Name;
 }
 
 /// <summary>

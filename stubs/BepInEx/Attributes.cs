@@ -1,16 +1,14 @@
 // Stand-in for BepInEx 5, which NuGet does not serve: only the plugin attribute types that
-// PluginScanner reads. Tests build plugin DLLs with it, and it serves as BepInEx/core/BepInEx.dll
-// of a stand-in loader. It loads no plugins.
+// PluginScanner reads from a plugin's metadata. Tests build plugin DLLs with it, and it serves as
+// BepInEx/core/BepInEx.dll of a stand-in loader. It loads no plugins.
 using System;
 
 namespace BepInEx;
 
 [AttributeUsage(AttributeTargets.Class)]
-public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+public sealed class BepInPlugin : Attribute
 {
-    public string GUID { get; } = GUID;
-    public string Name { get; } = Name;
-    public Version Version { get; } = new(Version);
+    public BepInPlugin(string GUID, string Name, string Version) { }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -19,25 +17,19 @@ public sealed class BepInDependency : Attribute
     [Flags]
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
-    public string? MinimumVersion { get; }
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
 
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-    { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-
-    public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
-        : this(DependencyGUID) => MinimumVersion = MinimumDependencyVersion;
+    public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class BepInIncompatibility(string IncompatibilityGUID) : Attribute
+public sealed class BepInIncompatibility : Attribute
 {
-    public string IncompatibilityGUID { get; } = IncompatibilityGUID;
+    public BepInIncompatibility(string IncompatibilityGUID) { }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class BepInProcess(string ProcessName) : Attribute
+public sealed class BepInProcess : Attribute
 {
-    public string ProcessName { get; } = ProcessName;
+    public BepInProcess(string ProcessName) { }
 }
