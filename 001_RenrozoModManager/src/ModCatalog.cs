@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Renrozo.ModManager;
 
@@ -37,6 +38,7 @@ public sealed class ManagerState
     /// <summary>
     /// Deployed paths compare case-insensitively, so "Mods/A.dll" and "mods/a.dll" are one entry.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> DeployedHashes { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
     public List<ModProfile> Profiles { get; set; } = [];

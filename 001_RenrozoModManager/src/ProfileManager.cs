@@ -583,17 +583,17 @@ public sealed class ProfileManager : IDisposable {
         }
         State.Profiles.Add(next); Save(); return next;
     }
-    private string ValidName(string name) {
+    private string ValidName(string name, ModProfile? renamed = null) {
         name = name.Trim();
-        if (name.Length == 0 || name.Length > 80 || State.Profiles.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+        if (name.Length == 0 || name.Length > 80 || State.Profiles.Any(p => p != renamed && p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
             throw new ArgumentException("Use a unique profile name of 1–80 characters.");
         return name;
     }
     /// <summary>
-    /// An unchanged name skips validation, which would otherwise reject it as a duplicate of
-    /// itself.
+    /// An unchanged name skips validation and saving; the profile itself is no duplicate of the
+    /// new name.
     /// </summary>
-    public void Rename(ModProfile profile, string name) { if (name.Trim() != profile.Name) { profile.Name = ValidName(name); Save(); } }
+    public void Rename(ModProfile profile, string name) { if (name.Trim() != profile.Name) { profile.Name = ValidName(name, profile); Save(); } }
     public void Delete(ModProfile profile) {
         if (profile.Id == State.ActiveProfileId) throw new IOException("Launch another list before deleting the profile associated with the installed game.");
         // Only the state entry is removed; the stored folder stays on disk.
@@ -601,7 +601,7 @@ public sealed class ProfileManager : IDisposable {
     }
     public ModProfile ImportCurrent(string name) {
         EnsureStopped();
-        var profile = CreateProfile(name); try {
+        var profile = CreateProfile(name); var (active, deployed) = (State.ActiveProfileId, State.DeployedHashes); try {
         var plugins = Path.Combine(GameDirectory, "BepInEx/plugins");
         SafeFiles.Files(plugins).ToArray();   // reject junctions before importing
         foreach (var entry in Directory.Exists(plugins) ? Directory.GetFileSystemEntries(plugins) : []) {
@@ -618,7 +618,7 @@ public sealed class ProfileManager : IDisposable {
         // The current plugins are recorded as deployed, so the first review after import shows no
         // conflict.
         State.ActiveProfileId = profile.Id; State.DeployedHashes = SafeFiles.Hashes(Path.Combine(GameDirectory, "BepInEx/plugins")); Save(); return profile;
-        } catch { State.Profiles.Remove(profile); Save(); throw; }
+        } catch { State.Profiles.Remove(profile); State.ActiveProfileId = active; State.DeployedHashes = deployed; Save(); throw; }
     }
     /// <summary>
     /// If an archive holds a "BepInEx/plugins/" path, that folder becomes the package root; only

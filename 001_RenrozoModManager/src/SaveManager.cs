@@ -130,6 +130,8 @@ public sealed class SaveManager
     /// Names are trimmed first, then must be 1–100 characters long.
     /// </summary>
     private static string ValidName(string name) { name = name.Trim(); if (name.Length is > 100 or 0) throw new System.ArgumentException("Use a save name of 1–100 characters."); return name; }
+    /// <summary>A name made from a prefix and a valid name is cut to the 100-character limit.</summary>
+    private static string Prefixed(string prefix, string name) { name = prefix + name; return name.Length > 100 ? name.Substring(0, 100) : name; }
     public SaveSnapshot Backup(string name, string? profileName = null)
     {
         // With no active set, the backup is kept as a standalone snapshot.
@@ -175,7 +177,7 @@ public sealed class SaveManager
         // The journal keeps the state as saved here, before the active set is repointed at the
         // rescue snapshot below.
         var before = Storage.Read<SaveManagerState>(WriteCurrentState());
-        var rescue = Capture("Before restoring " + target.Name);
+        var rescue = Capture(Prefixed("Before restoring ", target.Name));
         // The outgoing active set keeps the live saves it had at switch time by pointing at the
         // rescue snapshot.
         var activeRecord = State.Sets.FirstOrDefault(s => s.Id == State.ActiveSetId); if (activeRecord is not null) activeRecord.SnapshotId = rescue.Id;
@@ -240,7 +242,7 @@ public sealed class SaveManager
             if (SafeFiles.Files(stage).Count() != s.Hashes.Count + 1) throw new InvalidDataException("Save archive contains unexpected files.");
             // The extracted files are captured again, so the import gets a fresh id and freshly
             // computed hashes.
-            return Capture("Imported " + s.Name, s.ProfileName, files);
+            return Capture(Prefixed("Imported ", s.Name), s.ProfileName, files);
         }
         finally { SafeFiles.DeleteTree(stage); }
     }

@@ -49,6 +49,10 @@ public class SaveTests
         saves.Restore(imported);
         Assert.Equal("level 3", File.ReadAllText(Path.Combine(live, "hero.save1")));
         Assert.Throws<IOException>(() => saves.Export(backup, archive));
+        var longName = saves.Backup(new string('x', 100));
+        saves.Export(longName, archive = Path.Combine(box.Root, "long.zip"));
+        Assert.Equal("Imported " + new string('x', 91), saves.Import(archive).Name);
+        saves.Restore(longName);
     }
 
     [Fact]
