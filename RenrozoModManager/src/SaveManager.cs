@@ -10,15 +10,15 @@ namespace Renrozo.ModManager;
 
 public sealed class SaveManager
 {
-    private readonly System.Action<string>? checkpoint;
-    public static string DefaultSaveDirectory => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
+    private readonly Action<string>? checkpoint;
+    public static string DefaultSaveDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
         "AppData/LocalLow/Kasur Games/Renrozo");
     public string SaveDirectory { get; }
     public string DataDirectory { get; }
     public SaveManagerState State { get; private set; }
     private string StateFile => Path.Combine(DataDirectory, "state.json");
     private string PendingFile => Path.Combine(DataDirectory, "pending.json");
-    public SaveManager(string dataDirectory, string saveDirectory = null!, System.Action<string>? transactionCheckpoint = null!)
+    public SaveManager(string dataDirectory, string? saveDirectory = null, Action<string>? transactionCheckpoint = null)
     {
         DataDirectory = Path.GetFullPath(dataDirectory);
         SaveDirectory = Path.GetFullPath(saveDirectory ?? DefaultSaveDirectory);
@@ -26,9 +26,9 @@ public sealed class SaveManager
         SafeFiles.NoLinks(SaveDirectory);
         // The trailing separator stops sibling prefixes matching: "C:\Saves2" is not treated as
         // inside "C:\Saves".
-        if (DataDirectory.StartsWith(SaveDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase) ||
-            SaveDirectory.StartsWith(DataDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase) ||
-            DataDirectory.Equals(SaveDirectory, System.StringComparison.OrdinalIgnoreCase))
+        if (DataDirectory.StartsWith(SaveDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+            SaveDirectory.StartsWith(DataDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+            DataDirectory.Equals(SaveDirectory, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Save storage and live saves must be separate folders.");
         Directory.CreateDirectory(DataDirectory);
         checkpoint = transactionCheckpoint;
@@ -41,7 +41,7 @@ public sealed class SaveManager
     private void ValidateState(SaveManagerState state)
     {
         // State is tied to one save directory, compared case-insensitively, and to schema 1.
-        if (state.SchemaVersion != 1 || !state.SaveDirectory.Equals(SaveDirectory, System.StringComparison.OrdinalIgnoreCase))
+        if (state.SchemaVersion != 1 || !state.SaveDirectory.Equals(SaveDirectory, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Save manager data belongs to another save directory or schema.");
         foreach (var set in state.Sets)
         {
@@ -50,12 +50,12 @@ public sealed class SaveManager
         if (state.ActiveSetId is not null && !state.Sets.Any(s => s.Id == state.ActiveSetId))
             throw new InvalidDataException("Active save set was not found.");
     }
-    private System.IDisposable Lock()
+    private IDisposable Lock()
     {
         ProfileManager.EnsureStopped();
         SafeFiles.NoLinks(SaveDirectory);
         // If creating the save directory fails, the lease is released before rethrowing.
-        var l = ManagerLease.Acquire("saves", SaveDirectory); try { Directory.CreateDirectory(SaveDirectory); return l; } catch { l.Dispose(); throw; }
+        var lease = ManagerLease.Acquire("saves", SaveDirectory); try { Directory.CreateDirectory(SaveDirectory); return lease; } catch { lease.Dispose(); throw; }
     }
     private void Ready()
     {
@@ -63,7 +63,7 @@ public sealed class SaveManager
         // runs recovery.
         if (File.Exists(PendingFile)) throw new IOException("A save recovery is pending. Reconnect the manager before continuing.");
     }
-    private static void CheckId(string id) { if (!System.Guid.TryParseExact(id, "N", out _)) throw new InvalidDataException("Invalid save identity."); }
+    private static void CheckId(string id) { if (!Guid.TryParseExact(id, "N", out _)) throw new InvalidDataException("Invalid save identity."); }
     private void Save() => Storage.Write(StateFile, State);
     /// <summary>
     /// Matches top-level names such as "slot_1.save3" or "a.sv"; "a.b.sv" fails because dots are
@@ -73,16 +73,16 @@ public sealed class SaveManager
     public static string[] GameFiles(string directory)
     {
         SafeFiles.NoLinks(directory);
-        if (!Directory.Exists(directory)) return System.Array.Empty<string>();
+        if (!Directory.Exists(directory)) return Array.Empty<string>();
         var files = Directory.EnumerateFiles(directory).Where(f => IsSaveFile(Path.GetFileName(f))).Order().ToArray();
         foreach (var file in files) SafeFiles.NoLinks(file);
         return files;
     }
     private static Dictionary<string, string> GameHashes(string directory)
     {
-        var hashes = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+        var hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // The comparer ignores case, so two files whose names differ only in case make Add throw.
-        foreach (var f in GameFiles(directory)) using (var stream = File.OpenRead(f)) hashes.Add(Path.GetFileName(f), System.Convert.ToHexString(SHA256.HashData(stream)));
+        foreach (var file in GameFiles(directory)) using (var stream = File.OpenRead(file)) hashes.Add(Path.GetFileName(file), Convert.ToHexString(SHA256.HashData(stream)));
         return hashes;
     }
     /// <summary>
@@ -93,10 +93,10 @@ public sealed class SaveManager
     private string SnapshotDirectory(string id) { ReadableFolders.Validate(id); return SafeFiles.Inside(DataDirectory, "snapshots/" + id); }
     public SaveSnapshot ReadSnapshot(string id)
     {
-        var s = Storage.Read<SaveSnapshot>(SafeFiles.Inside(SnapshotDirectory(id), "manifest.json"));
-        if (s.Id != id || s.SchemaVersion != 1) throw new InvalidDataException("Invalid save backup manifest.");
-        foreach (var name in s.Hashes.Keys) if (!IsSaveFile(name) || Path.GetFileName(name) != name) throw new InvalidDataException("Backup contains an unsupported save filename.");
-        return s;
+        var snapshot = Storage.Read<SaveSnapshot>(SafeFiles.Inside(SnapshotDirectory(id), "manifest.json"));
+        if (snapshot.Id != id || snapshot.SchemaVersion != 1) throw new InvalidDataException("Invalid save backup manifest.");
+        foreach (var name in snapshot.Hashes.Keys) if (!IsSaveFile(name) || Path.GetFileName(name) != name) throw new InvalidDataException("Backup contains an unsupported save filename.");
+        return snapshot;
     }
     public List<SaveSnapshot> Snapshots() => !Directory.Exists(Path.Combine(DataDirectory, "snapshots")) ? new()
         : Directory.GetDirectories(Path.Combine(DataDirectory, "snapshots")).Select(d => ReadSnapshot(Path.GetFileName(d))).Where(s => !s.Archived).OrderByDescending(s => s.CreatedUtc).ToList();
@@ -129,7 +129,7 @@ public sealed class SaveManager
     /// <summary>
     /// Names are trimmed first, then must be 1–100 characters long.
     /// </summary>
-    private static string ValidName(string name) { name = name.Trim(); if (name.Length is > 100 or 0) throw new System.ArgumentException("Use a save name of 1–100 characters."); return name; }
+    private static string ValidName(string name) { name = name.Trim(); if (name.Length is > 100 or 0) throw new ArgumentException("Use a save name of 1–100 characters."); return name; }
     /// <summary>A name made from a prefix and a valid name is cut to the 100-character limit.</summary>
     private static string Prefixed(string prefix, string name) { name = prefix + name; return name.Length > 100 ? name.Substring(0, 100) : name; }
     public SaveSnapshot Backup(string name, string? profileName = null)
@@ -139,7 +139,7 @@ public sealed class SaveManager
     }
     public SavedGameSet CreateSet(string name, bool fromCurrent)
     {
-        Ready(); using var _ = Lock(); name = ValidName(name); if (State.Sets.Any(s => s.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase))) throw new System.ArgumentException("A save set with this name already exists.");
+        Ready(); using var _ = Lock(); name = ValidName(name); if (State.Sets.Any(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("A save set with this name already exists.");
         string? stage = null;
         try
         {
@@ -153,7 +153,7 @@ public sealed class SaveManager
     }
     public void RenameSet(SavedGameSet set, string name)
     {
-        Ready(); name = ValidName(name); if (State.Sets.Any(s => s.Id != set.Id && s.Name.Equals(name, System.StringComparison.OrdinalIgnoreCase))) throw new System.ArgumentException("A save set with this name already exists."); set.Name = name; Save();
+        Ready(); name = ValidName(name); if (State.Sets.Any(s => s.Id != set.Id && s.Name.Equals(name, StringComparison.OrdinalIgnoreCase))) throw new ArgumentException("A save set with this name already exists."); set.Name = name; Save();
     }
     public void ArchiveSet(SavedGameSet set)
     {
@@ -163,7 +163,7 @@ public sealed class SaveManager
     public void Activate(SavedGameSet set)
     {
         // Activating the set that is already active leaves the live files untouched.
-        Ready(); using var _ = Lock(); if (!State.Sets.Contains(set)) throw new System.ArgumentException("Select an existing save set."); if (State.ActiveSetId == set.Id) return; RestoreCore(ReadSnapshot(set.SnapshotId), set.Id);
+        Ready(); using var _ = Lock(); if (!State.Sets.Contains(set)) throw new ArgumentException("Select an existing save set."); if (State.ActiveSetId == set.Id) return; RestoreCore(ReadSnapshot(set.SnapshotId), set.Id);
     }
     public void Restore(SaveSnapshot snapshot) { Ready(); using var _ = Lock(); RestoreCore(ReadSnapshot(snapshot.Id), State.ActiveSetId); }
     /// <summary>
@@ -215,7 +215,7 @@ public sealed class SaveManager
     {
         // The journal is deleted last, so if recovery itself is interrupted it runs again on the
         // next construction. Checkpoints are not reported during recovery.
-        var j = Storage.Read<SaveJournal>(PendingFile); ValidateState(j.PreviousState); var s = ReadSnapshot(j.BackupId); Verify(s); Replace(s, false); Storage.Write(StateFile, j.PreviousState); State = j.PreviousState; File.Delete(PendingFile);
+        var journal = Storage.Read<SaveJournal>(PendingFile); ValidateState(journal.PreviousState); var snapshot = ReadSnapshot(journal.BackupId); Verify(snapshot); Replace(snapshot, false); Storage.Write(StateFile, journal.PreviousState); State = journal.PreviousState; File.Delete(PendingFile);
     }
     public void Export(SaveSnapshot snapshot, string destination)
     {
@@ -234,15 +234,15 @@ public sealed class SaveManager
         try
         {
             SafeFiles.Extract(archive, stage);
-            var s = Storage.Read<SaveSnapshot>(SafeFiles.Inside(stage, "manifest.json"));
-            if (s.SchemaVersion != 1 || s.Hashes.Keys.Any(n => !IsSaveFile(n) || Path.GetFileName(n) != n)) throw new InvalidDataException("Unsupported save archive manifest.");
-            var files = Path.Combine(stage, "files"); if (!Same(s.Hashes, SafeFiles.Hashes(files))) throw new InvalidDataException("Imported save hashes do not match the manifest.");
+            var snapshot = Storage.Read<SaveSnapshot>(SafeFiles.Inside(stage, "manifest.json"));
+            if (snapshot.SchemaVersion != 1 || snapshot.Hashes.Keys.Any(n => !IsSaveFile(n) || Path.GetFileName(n) != n)) throw new InvalidDataException("Unsupported save archive manifest.");
+            var files = Path.Combine(stage, "files"); if (!Same(snapshot.Hashes, SafeFiles.Hashes(files))) throw new InvalidDataException("Imported save hashes do not match the manifest.");
             // Exactly the manifest plus one file per hash is allowed; three saves means four
             // files.
-            if (SafeFiles.Files(stage).Count() != s.Hashes.Count + 1) throw new InvalidDataException("Save archive contains unexpected files.");
+            if (SafeFiles.Files(stage).Count() != snapshot.Hashes.Count + 1) throw new InvalidDataException("Save archive contains unexpected files.");
             // The extracted files are captured again, so the import gets a fresh id and freshly
             // computed hashes.
-            return Capture(Prefixed("Imported ", s.Name), s.ProfileName, files);
+            return Capture(Prefixed("Imported ", snapshot.Name), snapshot.ProfileName, files);
         }
         finally { SafeFiles.DeleteTree(stage); }
     }
@@ -265,12 +265,12 @@ public sealed class SaveManager
         {
             var path = SafeFiles.Inside(SaveDirectory, name);
             // Files over 1 MiB (1,048,576 bytes) are ignored rather than parsed.
-            if (!File.Exists(path) || new FileInfo(path).Length > 1_048_576) return System.Array.Empty<string>();
+            if (!File.Exists(path) || new FileInfo(path).Length > 1_048_576) return Array.Empty<string>();
             using var json = JsonDocument.Parse(File.ReadAllText(path));
             return json.RootElement.GetProperty("Items").EnumerateArray().Select(e => e.ToString()).ToArray();
         }
-        catch (System.Exception e) when (e is JsonException or IOException or System.InvalidOperationException or System.Collections.Generic.KeyNotFoundException)
-        { return System.Array.Empty<string>(); }
+        catch (Exception e) when (e is JsonException or IOException or InvalidOperationException or KeyNotFoundException)
+        { return Array.Empty<string>(); }
     }
     private sealed record SaveJournal(string BackupId, SaveManagerState PreviousState);
 }
