@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -52,9 +53,9 @@ public sealed class ModSetting
         }
         if (Type == "Boolean" && !bool.TryParse(Value, out _)) return "Enter true or false.";
         if (!Numbers.Contains(Type)) return null;
-        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        var culture = CultureInfo.InvariantCulture;
         // Integer style allows a sign but no decimal point or thousands separators.
-        const System.Globalization.NumberStyles styles = System.Globalization.NumberStyles.Integer;
+        const NumberStyles styles = NumberStyles.Integer;
         var valid = Type switch
         {
             "Byte" => byte.TryParse(Value, styles, culture, out _),
@@ -65,32 +66,31 @@ public sealed class ModSetting
             "UInt32" => uint.TryParse(Value, styles, culture, out _),
             "Int64" => long.TryParse(Value, styles, culture, out _),
             "UInt64" => ulong.TryParse(Value, styles, culture, out _),
-            "Single" => float.TryParse(Value, System.Globalization.NumberStyles.Float, culture, out var single) && float.IsFinite(single),
-            "Double" => double.TryParse(Value, System.Globalization.NumberStyles.Float, culture, out var dbl) && double.IsFinite(dbl),
-            _ => decimal.TryParse(Value, System.Globalization.NumberStyles.Float, culture, out _)
+            "Single" => float.TryParse(Value, NumberStyles.Float, culture, out var single) && float.IsFinite(single),
+            "Double" => double.TryParse(Value, NumberStyles.Float, culture, out var dbl) && double.IsFinite(dbl),
+            _ => decimal.TryParse(Value, NumberStyles.Float, culture, out _)
         };
         if (!valid) return $"Enter a valid {Type} value using a decimal point.";
         if (Range is not null)
         {
             // Expects "From 0 to 10". Any other shape leaves the groups empty, and every value
             // then fails the range check.
-            var m = Regex.Match(Range, @"^From (.+) to (.+)$");
-            var floating = Type is "Single" or "Double";
-            if (floating)
+            var match = Regex.Match(Range, @"^From (.+) to (.+)$");
+            if (Type is "Single" or "Double")
             {
-                var d = double.Parse(Value, System.Globalization.NumberStyles.Float, culture);
-                if (!double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float, culture, out var min) ||
-                    !double.TryParse(m.Groups[2].Value, System.Globalization.NumberStyles.Float, culture, out var max) ||
-                    d < min || d > max) return "Allowed range: " + Range;
+                var number = double.Parse(Value, NumberStyles.Float, culture);
+                if (!double.TryParse(match.Groups[1].Value, NumberStyles.Float, culture, out var min) ||
+                    !double.TryParse(match.Groups[2].Value, NumberStyles.Float, culture, out var max) ||
+                    number < min || number > max) return "Allowed range: " + Range;
             }
             else
             {
                 // Integer and Decimal types compare as decimal, which holds every UInt64 value
                 // exactly, up to 18446744073709551615.
-                var d = decimal.Parse(Value, System.Globalization.NumberStyles.Float, culture);
-                if (!decimal.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float, culture, out var min) ||
-                    !decimal.TryParse(m.Groups[2].Value, System.Globalization.NumberStyles.Float, culture, out var max) ||
-                    d < min || d > max) return "Allowed range: " + Range;
+                var number = decimal.Parse(Value, NumberStyles.Float, culture);
+                if (!decimal.TryParse(match.Groups[1].Value, NumberStyles.Float, culture, out var min) ||
+                    !decimal.TryParse(match.Groups[2].Value, NumberStyles.Float, culture, out var max) ||
+                    number < min || number > max) return "Allowed range: " + Range;
             }
         }
         return null;
