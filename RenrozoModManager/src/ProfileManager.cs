@@ -222,8 +222,7 @@ public sealed class ProfileManager : IDisposable {
         var list = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var pluginSources = new Dictionary<string, List<(ModPackage Package, string Hash)>>(StringComparer.OrdinalIgnoreCase);
         foreach (var package in profile.Mods)
-            foreach (var file in SafeFiles.Hashes(PackageDirectory(profile, package))) {
-                var (relative, hash) = file;
+            foreach (var (relative, hash) in SafeFiles.Hashes(PackageDirectory(profile, package))) {
                 // Prefixed with the package id so two packages holding the same relative file do
                 // not collide here.
                 list.Add(
@@ -235,12 +234,9 @@ public sealed class ProfileManager : IDisposable {
                     pluginSources[relative] = sources = [];
                 sources.Add((package, hash));
             }
-        var configRoot = ConfigRoot(profile);
-        var configuration = SafeFiles.Hashes(configRoot);
-        foreach (var file in configuration) {
-            var (relative, hash) = file;
+        var configuration = SafeFiles.Hashes(ConfigRoot(profile));
+        foreach (var (relative, hash) in configuration)
             list.Add("config/" + relative, hash);
-        }
         var differences = new List<DeploymentDifference>();
         var hasConflict = false;
         foreach (var relative in gamePlugins.Keys.Concat(deployed.Keys).Concat(pluginSources.Keys).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.OrdinalIgnoreCase)) {
@@ -442,12 +438,12 @@ public sealed class ProfileManager : IDisposable {
         }
 
         var before = profile.Mods.ToList();
-        var before_removals = State.PendingPackageRemovals.ToList();
+        var beforeRemovals = State.PendingPackageRemovals.ToList();
         profile.Mods.RemoveAll(m => selected.Contains(m));
         State.PendingPackageRemovals.AddRange(removals);
         // Restores the contents in place, so the same Mods list instance stays referenced by the
         // profile.
-        try { Save(); } catch { profile.Mods.Clear(); profile.Mods.AddRange(before); State.PendingPackageRemovals = before_removals; throw; }
+        try { Save(); } catch { profile.Mods.Clear(); profile.Mods.AddRange(before); State.PendingPackageRemovals = beforeRemovals; throw; }
         checkpoint?.Invoke("uninstall-state-saved");
         CleanupUninstalledPackages();
     }
@@ -782,7 +778,7 @@ public sealed class ProfileManager : IDisposable {
         for (int i = 0; i < changes.Count; i++) {
             // Each backup entry is named by its index in changes. Recover pairs journal entries
             // with backups by that same index, so the two lists must keep the same order.
-            var c = changes[i]; var target = SafeFiles.Inside(GameDirectory, c.Relative); var dest = Path.Combine(backup, i.ToString());
+            var change = changes[i]; var target = SafeFiles.Inside(GameDirectory, change.Relative); var dest = Path.Combine(backup, i.ToString());
             if (Directory.Exists(target)) {
                 var before = SafeFiles.Hashes(target);
                 SafeFiles.CopyTree(target, dest);
@@ -798,11 +794,11 @@ public sealed class ProfileManager : IDisposable {
         EnsureStopped(); validateSource?.Invoke(); Storage.Write(PendingFile, journal);
         try {
             for (int i = 0; i < changes.Count; i++) {
-                var c = changes[i]; var target = SafeFiles.Inside(GameDirectory, c.Relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!); checkpoint?.Invoke("backed-up:" + c.Relative);
+                var change = changes[i]; var target = SafeFiles.Inside(GameDirectory, change.Relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!); checkpoint?.Invoke("backed-up:" + change.Relative);
                 if (Directory.Exists(target)) SafeFiles.DeleteTree(target); else if (File.Exists(target)) File.Delete(target);
-                if (c.Directory) SafeFiles.CopyTree(payload[c.Relative], target); else File.Copy(payload[c.Relative], target);
-                checkpoint?.Invoke("deployed:" + c.Relative);
+                if (change.Directory) SafeFiles.CopyTree(payload[change.Relative], target); else File.Copy(payload[change.Relative], target);
+                checkpoint?.Invoke("deployed:" + change.Relative);
             }
             // State is saved before the journal is deleted. A crash in between makes the next
             // start roll back both the files and state.json, so the two never disagree.
@@ -818,12 +814,12 @@ public sealed class ProfileManager : IDisposable {
         // Entries are restored in reverse order of application. A target that existed but has no
         // backup entry is left untouched.
         for (int i = journal.Changes.Count - 1; i >= 0; i--) {
-            var c = journal.Changes[i];
+            var change = journal.Changes[i];
             // Only the six paths this class ever commits are accepted, so a tampered journal
             // cannot steer deletes elsewhere in the game folder.
-            if (c.Relative is not ("BepInEx/plugins" or "BepInEx/config" or "BepInEx/core" or "winhttp.dll" or "doorstop_config.ini" or ".doorstop_version")) throw new InvalidDataException("Unknown recovery target; preserve the backup and inspect manually.");
-            var target = SafeFiles.Inside(GameDirectory, c.Relative); var source = Path.Combine(backup, i.ToString());
-            if (File.Exists(source) || Directory.Exists(source) || !c.Existed) { if (Directory.Exists(target)) SafeFiles.DeleteTree(target); else if (File.Exists(target)) File.Delete(target);
+            if (change.Relative is not ("BepInEx/plugins" or "BepInEx/config" or "BepInEx/core" or "winhttp.dll" or "doorstop_config.ini" or ".doorstop_version")) throw new InvalidDataException("Unknown recovery target; preserve the backup and inspect manually.");
+            var target = SafeFiles.Inside(GameDirectory, change.Relative); var source = Path.Combine(backup, i.ToString());
+            if (File.Exists(source) || Directory.Exists(source) || !change.Existed) { if (Directory.Exists(target)) SafeFiles.DeleteTree(target); else if (File.Exists(target)) File.Delete(target);
                 if (Directory.Exists(source)) SafeFiles.CopyTree(source,target); else if (File.Exists(source)) File.Copy(source,target); }
         }
         // If there was no state file before the commit, any state file written since is removed.
@@ -851,7 +847,7 @@ public sealed class ProfileManager : IDisposable {
             // The major version must be 5 before anything is committed.
             if (AssemblyName.GetAssemblyName(Path.Combine(unpack,"BepInEx/core/BepInEx.dll")).Version?.Major != 5) throw new InvalidDataException("Archive does not contain BepInEx 5.");
             foreach (var path in sources.Keys) { var target = SafeFiles.Inside(GameDirectory,path); if (File.Exists(target) || Directory.Exists(target)) throw new IOException("Loader files appeared during download; refusing to overwrite: " + path); }
-            Commit(sources,() => Save()); progress?.Report("BepInEx installed. Use Play Renrozo to deploy enabled mods and launch.");
+            Commit(sources, Save); progress?.Report("BepInEx installed. Use Play Renrozo to deploy enabled mods and launch.");
         } finally { SafeFiles.DeleteTree(work); }
     }
     public void Dispose() => sessionLock.Dispose();
