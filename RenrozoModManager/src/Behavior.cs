@@ -91,7 +91,7 @@ public static class PluginScanner
                         result.Plugins.Add(new(Value(plugin, 0), Value(plugin, 1), Value(plugin, 2), file,
                             values("BepInDependency").Select(d => d.FixedArguments.Length > 1 && d.FixedArguments[1].Value is string minimum
                                 ? new Dependency(Value(d, 0), minimum, true)
-                                : new Dependency(Value(d, 0), null!, d.FixedArguments.Length < 2 || ((int)d.FixedArguments[1].Value! & 2) == 0)).ToList(),
+                                : new Dependency(Value(d, 0), null, d.FixedArguments.Length < 2 || ((int)d.FixedArguments[1].Value! & 2) == 0)).ToList(),
                             values("BepInIncompatibility").Select(i => Value(i, 0)).ToList(),
                             values("BepInProcess").Select(p => Value(p, 0)).ToList()));
                 }
