@@ -8,13 +8,13 @@ public class ModListTests
     public void StorageRemembersTheGameFolderAndRefusesAnotherFolder()
     {
         using var box = new Sandbox();
-        var storage = new PortableStorage(box.Exe);
+        var storage = new PortableStorage(box.ExecutableDirectory);
         Assert.Null(storage.LastGameDirectory());
         storage.RememberGameDirectory(box.Game + " ");
-        Assert.Equal(box.Game, new PortableStorage(box.Exe).LastGameDirectory());
-        Assert.Throws<IOException>(() => ProfileManager.ValidateGame(box.Exe));
+        Assert.Equal(box.Game, new PortableStorage(box.ExecutableDirectory).LastGameDirectory());
+        Assert.Throws<IOException>(() => ProfileManager.ValidateGame(box.ExecutableDirectory));
         using var manager = box.Manager();
-        Assert.StartsWith(Path.Combine(box.Exe, "RenrozoModManagerData", "games", "Game"), manager.DataDirectory);
+        Assert.StartsWith(Path.Combine(box.ExecutableDirectory, "RenrozoModManagerData", "games", "Game"), manager.DataDirectory);
         Assert.Throws<IOException>(() => box.Manager());
     }
 

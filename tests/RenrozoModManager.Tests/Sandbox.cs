@@ -13,12 +13,12 @@ public sealed class Sandbox : IDisposable
 {
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "renrozo-" + Guid.NewGuid().ToString("N"));
     public string Game => Path.Combine(Root, "Game");
-    public string Exe => Path.Combine(Root, "Manager");
+    public string ExecutableDirectory => Path.Combine(Root, "Manager");
 
     public Sandbox(bool loader = true)
     {
         Write("Game/Renrozo.exe", ""); Write("Game/Renrozo_Data/Managed/Assembly-CSharp.dll", "");
-        Directory.CreateDirectory(Exe);
+        Directory.CreateDirectory(ExecutableDirectory);
         if (!loader) return;
         foreach (var (path, text) in LoaderFiles()) Write("Game/" + path, text);
         File.Copy(typeof(BepInPlugin).Assembly.Location, Path.Combine(Game, "BepInEx/core/BepInEx.dll"));
@@ -36,7 +36,7 @@ public sealed class Sandbox : IDisposable
         return path;
     }
 
-    public ProfileManager Manager(Action<string>? checkpoint = null) => new(Game, Exe, checkpoint);
+    public ProfileManager Manager(Action<string>? checkpoint = null) => new(Game, ExecutableDirectory, checkpoint);
 
     public static CustomAttributeBuilder Attribute<T>(params object[] arguments)
         => new(typeof(T).GetConstructor(arguments.Select(a => a.GetType()).ToArray())!, arguments);

@@ -6,7 +6,7 @@ public class SaveTests
     {
         var box = new Sandbox();
         box.Write("Saves/hero.save1", "level 3"); box.Write("Saves/cn.sv", "{\"Items\":[\"\",\"Ayla\"]}"); box.Write("Saves/cl.sv", "{\"Items\":[0,3]}");
-        return (box, new SaveManager(Path.Combine(box.Exe, "saves"), Path.Combine(box.Root, "Saves"), checkpoint), Path.Combine(box.Root, "Saves"));
+        return (box, new SaveManager(Path.Combine(box.ExecutableDirectory, "saves"), Path.Combine(box.Root, "Saves"), checkpoint), Path.Combine(box.Root, "Saves"));
     }
 
     private static string[] Live(string folder) => SaveManager.GameFiles(folder).Select(Path.GetFileName).ToArray()!;
